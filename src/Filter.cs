@@ -55,9 +55,9 @@ namespace ImageTools
                 }
                 _mp += img.Width * img.Height;
                 
-                // The encoder follows the source file's type, not the _mime passed to the
-                // constructor.
-                string mime = ImageTool.GetMimeType(args.filename);
+                // The encoder follows the output extension when one is chosen, else the source
+                // file's type.
+                string mime = ImageTool.GetMimeType(_extension ?? args.filename);
                 ImageCodecInfo encoder = ImageTool.GetEncoderInfo(mime);
                 ImageSaver.Save(img, _savePath, _rename,
                     args, encoder, encoderParams, this.duplicateFiles, this._numbers, this);

@@ -55,7 +55,7 @@ namespace ImageTools
                 // not count toward throughput.
                 _mp += tmp.Width * tmp.Height;
 
-                String mime = ImageTool.GetMimeType(_param.filename);
+                String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
 
 

@@ -52,9 +52,9 @@ namespace ImageTools
                 // concurrent jobs may race on it.
                 _mp += image.Width * image.Height;
 
-                // The encoder is chosen from the source file's type, so the mime passed to the
-                // constructor does not decide the output format here.
-                string mime = ImageTool.GetMimeType(fullfile.filename);
+                // The encoder follows the output extension when one is chosen, else the source
+                // file's type.
+                string mime = ImageTool.GetMimeType(_extension ?? fullfile.filename);
                 ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
                 ImageSaver.Save(image, _savePath, _rename, fullfile, codec, encoderParams, duplicateFiles, _numbers, this);

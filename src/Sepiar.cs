@@ -53,7 +53,7 @@ namespace ImageTools
                 // Pixels are counted only for images that were converted successfully.
                 _mp += tmp.Width * tmp.Height;
 
-                String mime = ImageTool.GetMimeType(_param.filename);
+                String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
 
                 ImageSaver.Save(tmp,

@@ -83,7 +83,8 @@ namespace ImageTools
 
 
         /// <summary>
-        /// Starts at most one file per call; does nothing once every file has been started.
+        /// Starts at most one file per call; the call that starts the last file returns when every
+        /// job has ended, and later calls do nothing.
         /// </summary>
         public void Do()
         {
@@ -107,6 +108,11 @@ namespace ImageTools
                     // Yields briefly so the new thread can start before the next call scans the
                     // slots.
                     System.Threading.Thread.Sleep(1);
+                    // The batch ends only when the jobs still running after the last start end.
+                    if (_current == _files.Length)
+                        foreach (Thread thread in _threads)
+                            if (thread != null)
+                                thread.Join();
                 }
                 else
                 {

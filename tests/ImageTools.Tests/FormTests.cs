@@ -125,5 +125,22 @@ namespace ImageTools.Tests
             Assert.True(form.stop);
             Assert.InRange(Directory.GetFiles(output).Length, 0, files.Length - 1);
         }
+
+        [Fact]
+        public void ABatchOnSeveralThreadsEndsAfterItsLastJob()
+        {
+            string[] files = new string[6];
+            for (int i = 0; i < files.Length; i++)
+                files[i] = TestImages.Solid(input, i + ".png", i % 2 == 0 ? 2000 : 1500, 2000, Color.Red);
+            form.AddImages(files);
+            SelectAll();
+            Cropper cropper = new Cropper(files, output, 100, 100, 90, false, 1600, 0, 4);
+
+            new UIController(cropper, form).ProcessUICommand(files, form.listView1, form.listBox1, form.progressBar1, strings.Crop);
+
+            Assert.Equal(3, Directory.GetFiles(output).Length);
+            Assert.Equal(3, form.listBox1.Items.Cast<string>().Count(line => line.StartsWith(strings.Cropcantcrop)));
+        }
     }
 }
+

@@ -52,5 +52,14 @@ namespace ImageTools.Tests
             byte[] data = File.ReadAllBytes(Path.Combine(output, "a.bmp"));
             Assert.Equal(new byte[] { (byte)'B', (byte)'M' }, data.Take(2).ToArray());
         }
+
+        [Fact]
+        public void JpegOutputOfAConvertedPngIsJpegData()
+        {
+            string[] files = { TestImages.Solid(input, "a.png", 4, 4, Color.Red) };
+            Assert.Empty(TestImages.Run(new Grayscaler(files, output, 90, "image/jpeg", ".jpg", false, 1), 1));
+            byte[] data = File.ReadAllBytes(Path.Combine(output, "a.jpg"));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, data.Take(2).ToArray());
+        }
     }
 }
