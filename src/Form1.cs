@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Drawing;
-using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace ImageTools
@@ -21,15 +20,8 @@ namespace ImageTools
         internal Label resolutionLabel;
         internal Button stopButton;
         internal ToolStripMenuItem mainMenu;
-        internal ToolStripMenuItem addImagesMenu;
         internal ToolStripMenuItem resizeMenu;
-        internal ToolStripMenuItem cropMenu;
-        internal ToolStripMenuItem deborderMenu;
-        internal ToolStripMenuItem filterMenu;
-        internal ToolStripMenuItem flipRotateMenu;
-        internal ToolStripMenuItem grayscaleMenu;
         internal ToolStripMenuItem negativeMenu;
-        internal ToolStripMenuItem sepiaMenu;
         internal Panel inputsPanel;
         internal TextBox outputBox;
         internal NumericUpDown qualityBox;
@@ -146,30 +138,30 @@ namespace ImageTools
             logPanel.Controls.Add(resolutionLabel);
 
             mainMenu = new ToolStripMenuItem(strings.MainM);
-            addImagesMenu = AddMenu(strings.AddImagesM, addImagesMenu_Click);
+            AddMenu(strings.AddImagesM, addImagesMenu_Click);
             resizeMenu = AddOperation(strings.ResizeM, strings.Resize, files =>
                 new Resizer(files, outputBox.Text, (int)widthBox.Value, (int)heightBox.Value, (int)qualityBox.Value,
                     proportionalBox.Checked, renameBox.Checked, Environment.ProcessorCount));
-            cropMenu = AddOperation(strings.CropM, strings.Crop, files =>
+            AddOperation(strings.CropM, strings.Crop, files =>
                 new Cropper(files, outputBox.Text, (int)widthBox.Value, (int)heightBox.Value, (int)qualityBox.Value,
                     renameBox.Checked, (int)offsetXBox.Value, (int)offsetYBox.Value, Environment.ProcessorCount));
-            deborderMenu = AddOperation(strings.DeborderM, strings.Deborder, files =>
+            AddOperation(strings.DeborderM, strings.Deborder, files =>
                 new Deborderer(files, ConvertTo(), outputBox.Text, (int)borderLeftBox.Value, (int)borderTopBox.Value,
                     (int)borderRightBox.Value, (int)borderBottomBox.Value, (int)qualityBox.Value, renameBox.Checked,
                     Environment.ProcessorCount));
-            filterMenu = AddOperation(strings.ChannelsFilteringM, strings.Filter, files =>
+            AddOperation(strings.ChannelsFilteringM, strings.Filter, files =>
                 new Filter(files, outputBox.Text, (int)qualityBox.Value, Mime(), ConvertTo(), renameBox.Checked,
                     redBox.Checked, greenBox.Checked, blueBox.Checked, Environment.ProcessorCount));
-            flipRotateMenu = AddOperation(strings.FlipRotateM, strings.FlipRotate, files =>
+            AddOperation(strings.FlipRotateM, strings.FlipRotate, files =>
                 new Flipper(files, outputBox.Text, (int)qualityBox.Value, (string)rotateBox.SelectedItem,
                     flipBox.SelectedIndex, renameBox.Checked, Environment.ProcessorCount));
-            grayscaleMenu = AddOperation(strings.toGrayscaleM, strings.Grayscale, files =>
+            AddOperation(strings.toGrayscaleM, strings.Grayscale, files =>
                 new Grayscaler(files, outputBox.Text, (int)qualityBox.Value, Mime(), ConvertTo(), renameBox.Checked,
                     Environment.ProcessorCount));
             negativeMenu = AddOperation(strings.toNegativeM, strings.Negative, files =>
                 new Negativer(files, outputBox.Text, (int)qualityBox.Value, Mime(), ConvertTo(), renameBox.Checked,
                     Environment.ProcessorCount));
-            sepiaMenu = AddOperation(strings.toSepiaM, strings.Sepia, files =>
+            AddOperation(strings.toSepiaM, strings.Sepia, files =>
                 new Sepiar(files, outputBox.Text, (int)qualityBox.Value, Mime(), ConvertTo(), renameBox.Checked,
                     Environment.ProcessorCount));
             AddMenu(strings.ExitM, (sender, e) => Close());
