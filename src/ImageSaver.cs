@@ -95,6 +95,7 @@ namespace ImageTools
                         format = ImageFormat.Png;
                         break;
                     }
+                case ".tif":
                 case ".tiff":
                     {
                         format = ImageFormat.Tiff;
@@ -159,9 +160,9 @@ namespace ImageTools
                 else if(ext == ".emf" || ext == ".emz")
                     SaveMetaFile(tmp, newFile);
 
-                // Cached images are left alive for reuse; only images outside the cache are
-                // disposed.
-                if (ImageTool.imageCache.ContainsKey(f4r2.filename) == false)
+                // A cached image is left alive for reuse; any other image, such as a result made
+                // from a cached source, is disposed.
+                if (ImageTool.imageCache.ContainsValue(tmp) == false)
                     tmp.Dispose();
             }
 

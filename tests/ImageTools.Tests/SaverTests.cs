@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Drawing;
@@ -7,7 +8,7 @@ using Xunit;
 namespace ImageTools.Tests
 {
     /// <summary>
-    /// ImageSaver's naming and format rules, through a worker.
+    /// ImageSaver's naming and format rules, through a worker, and the images it frees.
     /// </summary>
     public class SaverTests
     {
@@ -60,6 +61,32 @@ namespace ImageTools.Tests
             Assert.Empty(TestImages.Run(new Grayscaler(files, output, 90, "image/jpeg", ".jpg", false, 1), 1));
             byte[] data = File.ReadAllBytes(Path.Combine(output, "a.jpg"));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, data.Take(2).ToArray());
+        }
+
+        [Fact]
+        public void WithCachingTheSourceStaysAndTheResultIsFreed()
+        {
+            string file = TestImages.Solid(input, "a.png", 4, 4, Color.Red);
+            ImageTool.imageCaching = true;
+            try
+            {
+                Image cached = ImageTool.OpenFromFile(file);
+                Image result = new Bitmap(cached);
+                Hashtable names = new Hashtable { { "a.png", 0 } };
+                ImageSaver.Save(result, output, false, new file4resize(file, 0, null), null, null, names, new int[1],
+                    new Negativer(new[] { file }, output, 90, null, null, false, 1));
+
+                Assert.Equal(new[] { "a.png" }, Names(output));
+                Assert.Throws<ArgumentException>(() => result.Width);
+                Assert.Equal(4, cached.Width);
+            }
+            finally
+            {
+                ImageTool.imageCaching = false;
+                foreach (Image image in ImageTool.imageCache.Values)
+                    image.Dispose();
+                ImageTool.imageCache.Clear();
+            }
         }
     }
 }
