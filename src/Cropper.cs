@@ -61,7 +61,7 @@ namespace ImageTools
                 }
 
                 // Throughput counts the cropped area, not the source size.
-                _mp += tmp.Width * tmp.Height;
+                Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
                 String mime = ImageTool.GetMimeType(_param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);

@@ -59,7 +59,7 @@ namespace ImageTools
                     setError(strings.Debordercantdeborder+args.filename); return;
                 }
                 // Counts the result's pixels, so after cropping it counts the cropped size.
-                _mp += img.Width * img.Height;
+                Interlocked.Add(ref _mp, img.Width * img.Height);
                 string mime = ImageTool.GetMimeType(_extension ?? args.filename);
                 ImageCodecInfo encoder = ImageTool.GetEncoderInfo(mime);
                 ImageSaver.Save(img, _savePath, _rename, args, encoder, encoderParams, this.duplicateFiles, this._numbers, this);

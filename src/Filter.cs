@@ -53,7 +53,7 @@ namespace ImageTools
                 {
                     setError(strings.Filtercantfilter + args.filename); return;
                 }
-                _mp += img.Width * img.Height;
+                Interlocked.Add(ref _mp, img.Width * img.Height);
                 
                 // The encoder follows the output extension when one is chosen, else the source
                 // file's type.

@@ -57,7 +57,7 @@ namespace ImageTools
 
                 // Pixel total feeds the throughput figure; it is counted before rotation, which
                 // does not change the area.
-                _mp += tmp.Width * tmp.Height;
+                Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
                 String mime = ImageTool.GetMimeType(_param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);

@@ -53,7 +53,7 @@ namespace ImageTools
                 }
                 // The pixel count is added only after a successful conversion, so failed files do
                 // not count toward throughput.
-                _mp += tmp.Width * tmp.Height;
+                Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
                 String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);

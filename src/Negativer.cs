@@ -48,9 +48,9 @@ namespace ImageTools
                     return;
                 }
 
-                // Pixel tally for reporting: a 1920x1080 image adds 2,073,600. Not locked, so
-                // concurrent jobs may race on it.
-                _mp += image.Width * image.Height;
+                // Pixel tally for reporting: a 1920x1080 image adds 2,073,600, atomically, as
+                // concurrent jobs add to it.
+                System.Threading.Interlocked.Add(ref _mp, image.Width * image.Height);
 
                 // The encoder follows the output extension when one is chosen, else the source
                 // file's type.

@@ -63,7 +63,7 @@ namespace ImageTools{
 				};
 
 				// Counts the resized pixels, e.g. 800x600 adds 480000.
-				_mp += image.Width * image.Height;
+				Interlocked.Add(ref _mp, image.Width * image.Height);
 				string mimeType = ImageTool.GetMimeType(m.filename);
 				ImageCodecInfo info = ImageTool.GetEncoderInfo(mimeType);
 

@@ -51,7 +51,7 @@ namespace ImageTools
                     return;
                 }
                 // Pixels are counted only for images that were converted successfully.
-                _mp += tmp.Width * tmp.Height;
+                Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
                 String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
                 ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
