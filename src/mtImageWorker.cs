@@ -14,8 +14,8 @@ namespace ImageTools
     class mtImageWorker
     {
         /// <summary>
-        /// Sum of width times height over processed images, in pixels; the += in DoJob is not
-        /// atomic across threads.
+        /// Sum of width times height over processed images, in pixels; DoJob adds to it with
+        /// Interlocked.Add, as jobs run on several threads.
         /// </summary>
         protected volatile int _mp;
         protected bool _rename;
@@ -56,10 +56,10 @@ namespace ImageTools
         /// <summary>
         /// Gives each file its occurrence number among files sharing an output name: a.jpg,
         /// x\a.jpg, y\a.jpg get 0, 1, 2. With a non-null _extension, a.png and a.bmp both map to a
-        /// plus that extension and count as duplicates.
+        /// plus that extension and count as duplicates, as do names that differ only in letter case.
         /// </summary>
         protected virtual void prepareNumbers() {
-            duplicateFiles = new Hashtable();
+            duplicateFiles = new Hashtable(StringComparer.OrdinalIgnoreCase);
             int fc = _files.Length;
             for (int i = 0; i < fc; i++)
             {
@@ -138,7 +138,9 @@ namespace ImageTools
 
         public void setError(string error)
         {
-            _errorsList.Add(error);
+            // Jobs on several threads report errors at once.
+            lock (_errorsList)
+                _errorsList.Add(error);
         }
 
         public string[] getAllErrors()
