@@ -151,9 +151,8 @@ namespace ImageTools
             DateTime t2 = DateTime.Now;
             TimeSpan t = t2 - t1;
 
-            // Only the minutes, seconds and milliseconds components are summed, so runs over an
-            // hour lose the hours. For example, 1 min 2.5 s gives 62.5.
-            Single total_time = (Single)t.Minutes * 60 + (Single)t.Seconds + (Single)t.Milliseconds / 1000;
+            // The whole elapsed time in seconds. For example, 1 min 2.5 s gives 62.5.
+            Single total_time = (Single)t.TotalSeconds;
 
             String[] errors = _mtWorker.getAllErrors();
 
