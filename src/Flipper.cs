@@ -95,10 +95,6 @@ namespace ImageTools
                     _numbers,
                     this
                     );
-                // Save already disposes the image it is given, so this runs only when caching is
-                // on.
-                if (ImageTool.imageCaching && tmp != null)
-                    tmp.Dispose();
             }
             catch (Exception e)
             {
