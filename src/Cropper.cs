@@ -47,31 +47,31 @@ namespace ImageTools
         {
             Image tmp;
 
-            file4resize _param = (file4resize)f4r;
+            file4resize args = (file4resize)f4r;
 
             try
             {
-                tmp = ImageTool.Crop(_param.filename, _width, _height, _offsetX, _offsetY);
+                tmp = ImageTool.Crop(args.filename, _width, _height, _offsetX, _offsetY);
                 // A null crop result is recorded as a per-file error, and the batch moves on to
                 // the next file.
                 if (tmp == null)
                 {
-                    setError(strings.Cropcantcrop + _param.filename);
+                    setError(strings.Cropcantcrop + args.filename);
                     return;
                 }
 
                 // Throughput counts the cropped area, not the source size.
                 Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
-                String mime = ImageTool.GetMimeType(_param.filename);
-                ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
+                String mime = ImageTool.GetMimeType(args.filename);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
 
                 ImageSaver.Save(tmp,
                     _savePath,
                     _rename,
-                    _param,
-                    jpegCodec,
+                    args,
+                    codec,
                     encoderParams,
                     duplicateFiles,
                     _numbers,

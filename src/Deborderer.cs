@@ -61,8 +61,8 @@ namespace ImageTools
                 // Counts the result's pixels, so after cropping it counts the cropped size.
                 Interlocked.Add(ref _mp, img.Width * img.Height);
                 string mime = ImageTool.GetMimeType(_extension ?? args.filename);
-                ImageCodecInfo encoder = ImageTool.GetEncoderInfo(mime);
-                ImageSaver.Save(img, _savePath, _rename, args, encoder, encoderParams, this.duplicateFiles, this._numbers, this);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
+                ImageSaver.Save(img, _savePath, _rename, args, codec, encoderParams, this.duplicateFiles, this._numbers, this);
             }
             catch (Exception e)
             {

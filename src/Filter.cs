@@ -58,9 +58,9 @@ namespace ImageTools
                 // The encoder follows the output extension when one is chosen, else the source
                 // file's type.
                 string mime = ImageTool.GetMimeType(_extension ?? args.filename);
-                ImageCodecInfo encoder = ImageTool.GetEncoderInfo(mime);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
                 ImageSaver.Save(img, _savePath, _rename,
-                    args, encoder, encoderParams, this.duplicateFiles, this._numbers, this);
+                    args, codec, encoderParams, this.duplicateFiles, this._numbers, this);
                 
             }
             catch (Exception e)

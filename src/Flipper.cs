@@ -41,16 +41,16 @@ namespace ImageTools
 
         protected override void DoJob(object f4r)
         {
-            file4resize _param = (file4resize)f4r;
+            file4resize args = (file4resize)f4r;
 
             try
             {
                 Image tmp;
                 
-                Image tmpI = ImageTool.OpenFromFile(_param.filename);
+                Image tmpI = ImageTool.OpenFromFile(args.filename);
                 // A cached image is shared, so it is cloned before RotateFlip changes it in place;
                 // otherwise the cache entry would be rotated for later jobs.
-                if (ImageTool.imageCache.ContainsKey(_param.filename) == true)
+                if (ImageTool.imageCache.ContainsKey(args.filename) == true)
                     tmp = (Image)tmpI.Clone();
                 else
                     tmp = tmpI;
@@ -59,8 +59,8 @@ namespace ImageTools
                 // does not change the area.
                 Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
-                String mime = ImageTool.GetMimeType(_param.filename);
-                ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
+                String mime = ImageTool.GetMimeType(args.filename);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
                 switch (_rotate)
                 {
@@ -88,8 +88,8 @@ namespace ImageTools
                 ImageSaver.Save(tmp,
                     _savePath,
                     _rename,
-                    _param,
-                    jpegCodec,
+                    args,
+                    codec,
                     encoderParams,
                     duplicateFiles,
                     _numbers,

@@ -39,31 +39,31 @@ namespace ImageTools
 
         protected override void DoJob(object f4r)
         {
-            file4resize _param = (file4resize)f4r;
+            file4resize args = (file4resize)f4r;
 
             try
             {
-                Image tmp = ImageTool.ToGrayscale(_param.filename);
+                Image tmp = ImageTool.ToGrayscale(args.filename);
                 // A null result is reported as a per-file error, and that file is skipped without
                 // stopping the batch.
                 if (tmp == null)
                 {
-                    setError(strings.Graycantgray + _param.filename);
+                    setError(strings.Graycantgray + args.filename);
                     return;
                 }
                 // The pixel count is added only after a successful conversion, so failed files do
                 // not count toward throughput.
                 Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
-                String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
-                ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
+                String mime = ImageTool.GetMimeType(_extension ?? args.filename);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
 
                 ImageSaver.Save(tmp,
                     _savePath,
                     _rename,
-                    _param,
-                    jpegCodec,
+                    args,
+                    codec,
                     encoderParams,
                     duplicateFiles,
                     _numbers,

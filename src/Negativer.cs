@@ -37,14 +37,14 @@ namespace ImageTools
 
         protected override void DoJob(object f4r)
         {
-            file4resize fullfile = (file4resize)f4r;
+            file4resize args = (file4resize)f4r;
 
             try
             {
-                Image image = ImageTool.ToNegative(fullfile.filename);
+                Image image = ImageTool.ToNegative(args.filename);
                 if (image == null)
                 {
-                    setError(strings.Negativecantnegative + fullfile.filename);
+                    setError(strings.Negativecantnegative + args.filename);
                     return;
                 }
 
@@ -54,10 +54,10 @@ namespace ImageTools
 
                 // The encoder follows the output extension when one is chosen, else the source
                 // file's type.
-                string mime = ImageTool.GetMimeType(_extension ?? fullfile.filename);
+                string mime = ImageTool.GetMimeType(_extension ?? args.filename);
                 ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
-                ImageSaver.Save(image, _savePath, _rename, fullfile, codec, encoderParams, duplicateFiles, _numbers, this);
+                ImageSaver.Save(image, _savePath, _rename, args, codec, encoderParams, duplicateFiles, _numbers, this);
             }
             catch (Exception ec)
             {

@@ -48,26 +48,26 @@ namespace ImageTools{
 		protected override void DoJob(object f4r)
 		{
 			Image image;
-			file4resize m = (file4resize)f4r;
+			file4resize args = (file4resize)f4r;
 			try
 			{
 				// With _fixProp the image keeps its proportions; otherwise it is stretched to
 				// exactly _width by _height.
 				if (_fixProp) 
 				{
-					image = ImageTool.ResizeFixed(m.filename, _width, _height);
+					image = ImageTool.ResizeFixed(args.filename, _width, _height);
 				} 
 				else 
 				{
-					image = ImageTool.Resize(m.filename, _width, _height);
+					image = ImageTool.Resize(args.filename, _width, _height);
 				};
 
 				// Counts the resized pixels, e.g. 800x600 adds 480000.
 				Interlocked.Add(ref _mp, image.Width * image.Height);
-				string mimeType = ImageTool.GetMimeType(m.filename);
-				ImageCodecInfo info = ImageTool.GetEncoderInfo(mimeType);
+				string mimeType = ImageTool.GetMimeType(args.filename);
+				ImageCodecInfo codec = ImageTool.GetEncoderInfo(mimeType);
 
-				ImageSaver.Save(image, _savePath, _rename, m, info, encoderParams, duplicateFiles, _numbers, this);
+				ImageSaver.Save(image, _savePath, _rename, args, codec, encoderParams, duplicateFiles, _numbers, this);
 			}
 			catch (Exception e)
 			{

@@ -38,29 +38,29 @@ namespace ImageTools
 
         protected override void DoJob(object f4r)
         {
-            file4resize _param = (file4resize)f4r;
+            file4resize args = (file4resize)f4r;
 
             try
             {
-                Image tmp = ImageTool.ToSepia(_param.filename);
+                Image tmp = ImageTool.ToSepia(args.filename);
                 // A null sepia result is logged as an error for that file, and the other files
                 // still continue.
                 if (tmp == null)
                 {
-                    setError(strings.Sepiacantsepia + _param.filename);
+                    setError(strings.Sepiacantsepia + args.filename);
                     return;
                 }
                 // Pixels are counted only for images that were converted successfully.
                 Interlocked.Add(ref _mp, tmp.Width * tmp.Height);
 
-                String mime = ImageTool.GetMimeType(_extension ?? _param.filename);
-                ImageCodecInfo jpegCodec = ImageTool.GetEncoderInfo(mime);
+                String mime = ImageTool.GetMimeType(_extension ?? args.filename);
+                ImageCodecInfo codec = ImageTool.GetEncoderInfo(mime);
 
                 ImageSaver.Save(tmp,
                     _savePath,
                     _rename,
-                    _param,
-                    jpegCodec,
+                    args,
+                    codec,
                     encoderParams,
                     duplicateFiles,
                     _numbers,
