@@ -65,20 +65,20 @@ namespace ImageTools
 
         public static bool Save(
             Image tmp,
-            string _savePath,
-            bool _rename,
-            file4resize f4r2,
+            string savePath,
+            bool rename,
+            file4resize f4r,
             ImageCodecInfo jpegCodec,
             EncoderParameters encoderParams,
             Hashtable duplicateFiles,
-            int[] _numbers,
+            int[] numbers,
             mtImageWorker mtWorker)
         {
             // A null extension falls back to the source file's own extension; the result is
-            // written back into f4r2.
-            if (f4r2.extension == null)
-                f4r2.extension = System.IO.Path.GetExtension(f4r2.filename);
-            string ext = f4r2.extension.ToLower();
+            // written back into f4r.
+            if (f4r.extension == null)
+                f4r.extension = System.IO.Path.GetExtension(f4r.filename);
+            string ext = f4r.extension.ToLower();
 
 
             ImageFormat format = ImageFormat.Jpeg;
@@ -126,31 +126,31 @@ namespace ImageTools
             }
 
             // Renamed output is named by the job counter plus the extension, for example "7.png".
-            if (_rename == true)
+            if (rename == true)
             {
                 if (format == ImageFormat.Jpeg)
-                    tmp.Save(Path.Combine(_savePath, String.Concat(f4r2.counter.ToString(), f4r2.extension)), jpegCodec, encoderParams);
+                    tmp.Save(Path.Combine(savePath, String.Concat(f4r.counter.ToString(), f4r.extension)), jpegCodec, encoderParams);
                 else if (ext != ".emf" && ext != ".emz")
-                    tmp.Save(Path.Combine(_savePath, String.Concat(f4r2.counter.ToString(), f4r2.extension)), format);
+                    tmp.Save(Path.Combine(savePath, String.Concat(f4r.counter.ToString(), f4r.extension)), format);
                 else if (ext == ".emf" || ext == ".emz")
-                    SaveMetaFile(tmp, Path.Combine(_savePath, String.Concat(f4r2.counter.ToString(), f4r2.extension)));
+                    SaveMetaFile(tmp, Path.Combine(savePath, String.Concat(f4r.counter.ToString(), f4r.extension)));
                 // The image is disposed here even if it came from the cache.
                 tmp.Dispose();
             }
             else
             {
-                String file = Path.GetFileNameWithoutExtension(f4r2.filename);
-                String newFile = Path.Combine(_savePath, String.Concat(file, f4r2.extension));
-                String outFileName = String.Concat(file, f4r2.extension);
+                String file = Path.GetFileNameWithoutExtension(f4r.filename);
+                String newFile = Path.Combine(savePath, String.Concat(file, f4r.extension));
+                String outFileName = String.Concat(file, f4r.extension);
 
                 // The cast fails with an exception if outFileName has no entry in duplicateFiles.
                 int num = (int)duplicateFiles[outFileName];
 
                 // The suffix is the per-file number plus one, so a stored 1 gives "name (2).jpg".
-                if ((num >= 1) && _numbers[f4r2.counter] != 0)
+                if ((num >= 1) && numbers[f4r.counter] != 0)
                 {
-                    newFile = Path.Combine(_savePath, String.Concat(file, " (", (_numbers[f4r2.counter] + 1), ")" , f4r2.extension));
-                    mtWorker.setError(strings.Duplicatefile + outFileName + strings.at + _savePath + strings._Renaming);
+                    newFile = Path.Combine(savePath, String.Concat(file, " (", (numbers[f4r.counter] + 1), ")" , f4r.extension));
+                    mtWorker.setError(strings.Duplicatefile + outFileName + strings.at + savePath + strings._Renaming);
                 }
 
                 if (format == ImageFormat.Jpeg)
