@@ -93,13 +93,13 @@ namespace ImageTools
                 if (_maxSpareCount > 1)
                 {
                     // Spins without sleeping until some slot holds no thread or a finished one.
-                    while (workersIsBusy() == -1) //пока потоки не освободятся подождем
+                    while (getFreeSlot() == -1) //пока потоки не освободятся подождем
                     {
 
                     }
                     // Asked again because the loop above discards the slot it found; a slot that
                     // became free stays free, so this is not -1.
-                    int maxSpareId = workersIsBusy();
+                    int maxSpareId = getFreeSlot();
                     _threads[maxSpareId] = new Thread(new ParameterizedThreadStart(DoJob));
                     file4resize tmp = new file4resize(_files[_current], _current, _extension);
                     _threads[maxSpareId].Start(tmp);
@@ -151,7 +151,7 @@ namespace ImageTools
         /// <summary>
         /// Returns the highest free slot index, or -1 when every slot holds a running thread.
         /// </summary>
-        protected int workersIsBusy()
+        protected int getFreeSlot()
         {
             int result = -1;
             for (int i = 0; i < _maxSpareCount; i++)
