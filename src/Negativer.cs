@@ -24,9 +24,8 @@ namespace ImageTools
             _savePath = savePath;            
             _maxSpareCount = maxSpareCount;
 
-            // The quality value is cast to long because this EncoderParameter overload takes a
-            // long; the one parameter set is shared by every save this worker makes.
-            qualityParam = new EncoderParameter(Encoder.Quality, (long)quality);
+            // The one parameter set is shared by every save this worker makes.
+            qualityParam = new EncoderParameter(Encoder.Quality, quality);
             this.encoderParams = new EncoderParameters(1);
             this.encoderParams.Param[0] = qualityParam;
             this._threads = new System.Threading.Thread[maxSpareCount];

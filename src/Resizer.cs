@@ -33,7 +33,7 @@ namespace ImageTools{
 
 			_maxSpareCount = maxSpareCount;
 			// The JPEG-style quality parameter is built once and shared by every save.
-			qualityParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+			qualityParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
 			encoderParams = new EncoderParameters(1);
 			encoderParams.Param[0] = qualityParam;
 
